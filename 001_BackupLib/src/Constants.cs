@@ -1,0 +1,9 @@
+namespace BackupLib
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class Constants
+    {
+    }
+}
