@@ -355,7 +355,7 @@ namespace BackupLib
             foreach (BackupTask task in Tasks)
             {
                 // A file must satisfy every task's criteria; with no tasks this returns true.
-                if (task.MatchesCriteria(filename) == false) return false;
+                if (task.MatchesCriteria(filename, APIWrapper.GetFile(filename)) == false) return false;
             }
             return true;
         }
