@@ -143,7 +143,7 @@ namespace BackupLib
         public static FileAttrib GetFile(string path)
         {
             WIN32_FIND_DATAW fd;
-            path = path.Trim(Path.DirectorySeparatorChar);
+            path = path.TrimEnd(Path.DirectorySeparatorChar);
             IntPtr handle = FindFirstFileW(FormatPathUnicode(path), out fd);
             if (handle.ToInt32() == -1)
             {
@@ -159,9 +159,9 @@ namespace BackupLib
             WIN32_FIND_DATAW fd;
             List<FileAttrib> files = new List<FileAttrib>();
 
-            if (!source.Substring(source.Length - 1, 1).Equals(@"\"))
+            if (!source.Substring(source.Length - 1, 1).Equals(Path.DirectorySeparatorChar.ToString()))
             {
-                source += "\\";
+                source += Path.DirectorySeparatorChar;
             }
 
             string realPath = source;
@@ -203,11 +203,6 @@ namespace BackupLib
                 }
             }
             FindClose(handle);
-
-            if (files.Count <= 0)
-            {
-                return null;
-            }
 
             return files.ToArray();
         }

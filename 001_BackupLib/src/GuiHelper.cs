@@ -108,7 +108,7 @@ namespace BackupLib {
         /// separator makes Substring throw.
         /// </summary>
         public static String GetParentDirectory(String path) {
-            path = path.Trim(Path.DirectorySeparatorChar);
+            path = path.TrimEnd(Path.DirectorySeparatorChar);
             int index = path.LastIndexOf(Path.DirectorySeparatorChar);
             return path.Substring(0, index) + Path.DirectorySeparatorChar;
         }
