@@ -215,8 +215,11 @@ namespace BackupLib
             DateTime show = DateTime.Now;
             foreach (BackupTask task in Tasks)
             {
-                // Handlers are added on every call, so a task backed up by several calls to this
-                // method forwards each event once per call.
+                // Handlers are removed before being added again so each call forwards each event
+                // once.
+                task.OnFile -= new EventHandler<BackupFileEventArgs>(task_OnFile);
+                task.OnStart -= new EventHandler<BackupEventArgs>(task_OnStart);
+                task.OnStop -= new EventHandler<BackupFinishedEventArgs>(task_OnStop);
                 task.OnFile += new EventHandler<BackupFileEventArgs>(task_OnFile);
                 task.OnStart += new EventHandler<BackupEventArgs>(task_OnStart);
                 task.OnStop += new EventHandler<BackupFinishedEventArgs>(task_OnStop);
@@ -234,16 +237,25 @@ namespace BackupLib
                     // Each round starts a fresh list, so only files that still fail in the last
                     // round are returned.
                     failed = new List<string>();
-                    Thread.Sleep(TimeBetweenRetry);
+                    Thread.Sleep(TimeBetweenRetry * 1000);
                     foreach (BackupTask task in Tasks)
                     {
                         if (task.Failed.Count > 0)
                         {
                             // A retry copies only the failed paths, through a new task that has
                             // none of the original task's event handlers, so retries raise no
-                            // OnFile, OnStart or OnStop events here.
+                            // OnFile, OnStart or OnStop events here. It walks the same source into
+                            // the same target: the shared ExecutionStart names the same snapshot
+                            // folder and the task's previous snapshot stays the one to link to.
                             BackupTask retask = new BackupTask();
-                            foreach (string file in task.Failed) retask.Includes.Add(file);
+                            retask.SourceRoot = task.SourceRoot;
+                            retask.TargetRoot = task.TargetRoot;
+                            retask.CurrentTargetRoot = task.LastTargetRoot;
+                            retask.FullBackup = task.FullBackup;
+                            retask.Recursive = task.Recursive;
+                            retask.CopyACL = task.CopyACL;
+                            retask.CopyADS = task.CopyADS;
+                            foreach (string file in task.Failed) retask.Includes.Add(PathUtil.RelativePathTo(task.SourceRoot, file));
                             retask.ExecutionStart = show;
                             // Replacing task.Failed narrows the next round to files that failed
                             // again; tasks whose list is empty are skipped.

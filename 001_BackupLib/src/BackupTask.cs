@@ -236,8 +236,7 @@ namespace BackupLib {
 
 
         /// <summary>
-        /// The counters are instance fields and are not reset, so a second DoBackup on the same
-        /// task adds to the previous totals.
+        /// The counters are instance fields, reset with Failed at the start of each DoBackup.
         /// </summary>
         private int cntFailed = 0, cntSuccess = 0, cntIgnored = 0, cntDirs = 0;
         #region DoBackup
@@ -249,6 +248,8 @@ namespace BackupLib {
             if (OnStart != null)
                 OnStart(this, new BackupEventArgs());
 
+            cntFailed = cntSuccess = cntIgnored = cntDirs = 0;
+            Failed = new ObservableCollection<string>();
             PrepareBackup();
 
 
