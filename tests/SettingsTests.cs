@@ -18,6 +18,34 @@ public class SettingsTests
     }
 
     [Fact]
+    public void ProjectRoundTrip()
+    {
+        string folder = Temp.Folder();
+        BackupProject project = new BackupProject { ScheduleDay = System.DayOfWeek.Tuesday, ScheduleTime = new System.TimeSpan(2, 30, 0), Retry = 2 };
+        BackupTask task = new BackupTask { SourceRoot = "/data/", TargetRoot = "ftp://host/backups/", FullBackup = true, ExcludeHidden = true, MaxSize = 1000, MinChanged = new System.DateTime(2024, 1, 2) };
+        task.Excludes.Add("tmp");
+        task.Includes.Add(".doc");
+        project.AddTask(task);
+
+        XML.Serialize(project, folder);
+        BackupProject read = XML.Deserialize(folder);
+
+        Assert.Equal(System.DayOfWeek.Tuesday, read.ScheduleDay);
+        Assert.Equal(new System.TimeSpan(2, 30, 0), read.ScheduleTime);
+        Assert.Equal(2, read.Retry);
+        BackupTask readTask = Assert.Single(read.Tasks);
+        Assert.Equal("/data/", readTask.SourceRoot);
+        Assert.Equal("ftp://host/backups/", readTask.TargetRoot);
+        Assert.True(readTask.FullBackup);
+        Assert.True(readTask.ExcludeHidden);
+        Assert.Equal(1000, readTask.MaxSize);
+        Assert.Null(readTask.MinSize);
+        Assert.Equal(new System.DateTime(2024, 1, 2), readTask.MinChanged);
+        Assert.Equal(new[] { "tmp" }, readTask.Excludes);
+        Assert.Equal(new[] { ".doc" }, readTask.Includes);
+    }
+
+    [Fact]
     public void RelativePathTo()
     {
         char s = Path.DirectorySeparatorChar;
