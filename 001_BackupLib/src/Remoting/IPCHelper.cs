@@ -23,7 +23,7 @@ namespace BackupLib.Remoting
             bsfsp.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
             BinaryClientFormatterSinkProvider bcfsp = new BinaryClientFormatterSinkProvider();
             IpcChannel ch = new IpcChannel(props, bcfsp, bsfsp);
-            ChannelServices.RegisterChannel(ch, true);
+            RegisterChannel(ch);
             RemotingConfiguration.RegisterWellKnownServiceType(typeof(ServerMethods), "ServerMethods", WellKnownObjectMode.Singleton);
         }
 
@@ -41,8 +41,23 @@ namespace BackupLib.Remoting
             NTAccount ntAccount = everyone.Translate(typeof(NTAccount)) as NTAccount;
             ht["authorizedGroup"] = ntAccount.Value;
             IpcChannel ch = new IpcChannel(ht, bcfsp, bsfsp);
-            ChannelServices.RegisterChannel(ch, true);
+            RegisterChannel(ch);
             RemotingConfiguration.RegisterWellKnownClientType(typeof(ServerMethods), "ipc://ServerChannel/ServerMethods");
+        }
+
+        /// <summary>
+        /// Registers the channel secured where the runtime can secure it (Mono's IpcChannel can't)
+        /// </summary>
+        private static void RegisterChannel(IpcChannel ch)
+        {
+            try
+            {
+                ChannelServices.RegisterChannel(ch, true);
+            }
+            catch (RemotingException)
+            {
+                ChannelServices.RegisterChannel(ch, false);
+            }
         }        
     }
 }
