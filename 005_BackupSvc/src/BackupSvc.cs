@@ -31,7 +31,14 @@ namespace BackupSvc
         {
             // Asks the service control manager for four more seconds so the abort and log entry
             // can finish before stop times out.
-            RequestAdditionalTime(4000);  
+            try
+            {
+                RequestAdditionalTime(4000);
+            }
+            catch (NotImplementedException)
+            {
+                // Mono's service host has no service control manager to ask.
+            }
 
             if (WorkerThread != null && WorkerThread.IsAlive)
             {
@@ -69,7 +76,7 @@ namespace BackupSvc
             {
                 while (true)
                 {
-                    // Checked every two seconds; a due time already past on load runs at once.
+                    // Checked every two seconds; a due time already past runs at once.
                     if (ServiceSettings.NextExecution < DateTime.Now)
                     {
                         EventLog.WriteEntry("BackupSvc", "Run Backup");
@@ -95,7 +102,8 @@ namespace BackupSvc
             }
             catch (ThreadAbortException)
             {
-                ;
+                // Ends the abort here, so the worker still logs its exit.
+                Thread.ResetAbort();
             }
 
             EventLog.WriteEntry("BackupSvc", "Exiting");

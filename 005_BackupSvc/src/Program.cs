@@ -8,12 +8,7 @@ namespace BackupSvc
     {
         static void Main()
         {
-            var service = new BackupSvc();
-            service.StartSvc();
-
-            // Main never hands the service to ServiceBase.Run; it starts the worker and then keeps
-            // this process alive by sleeping.
-            Thread.Sleep(int.MaxValue);
+            ServiceBase.Run(new BackupSvc());
         }
     }
 }
