@@ -208,7 +208,26 @@ namespace BackupLib
             // Records the calling thread so Pause and Stop act on the thread that runs this
             // backup.
             BackupThread = Thread.CurrentThread;
+            IsProcessing = true;
+            try
+            {
+                return BackupTasks();
+            }
+            catch (ThreadAbortException ex)
+            {
+                // Stop ends only this run; any other abort goes on.
+                if (ex.ExceptionState != this) throw;
+                Thread.ResetAbort();
+                return new ObservableCollection<string>();
+            }
+            finally
+            {
+                IsProcessing = false;
+            }
+        }
 
+        private ObservableCollection<string> BackupTasks()
+        {
             List<string> failed = new List<string>();
             // One timestamp is shared by every task and every retry so that all output of this run
             // uses the same execution start.
@@ -301,12 +320,13 @@ namespace BackupLib
         {
             DateTime result;
             // Shifts today by the signed day difference, so a scheduled Monday seen on a Wednesday
-            // gives -2 days, a date earlier in the same week; the result is never moved into the
+            // gives -2 days, a date earlier in the same week, which is then moved into the
             // following week.
             result = DateTime.Now.AddDays((double)ScheduleDay - (double)DateTime.Now.DayOfWeek);
             // Replaces the time of day with ScheduleTime, e.g. now 14:30 and ScheduleTime 02:00
             // adds -12:30, giving 02:00 on the day chosen above.
             result = result.Add(ScheduleTime - result.TimeOfDay);
+            if (result <= DateTime.Now) result = result.AddDays(7);
             return result;
         }
 
@@ -317,21 +337,20 @@ namespace BackupLib
 
         public void Pause()
         {
-            // BackupThread is only set by DoBackup, so this method and Stop need DoBackup to have
-            // been called first.
-            if (BackupThread.IsAlive)
+            // Interrupts the pause after each file in BackupTask.DoBackup: the first Pause holds
+            // the running backup there, the next one lets it go on.
+            if (IsProcessing)
             {
                 BackupThread.Interrupt();
-            }
-            else
-            {
-                BackupThread.Start();
             }
         }
 
         public void Stop()
         {
-            BackupThread.Abort();
+            if (IsProcessing)
+            {
+                BackupThread.Abort(this);
+            }
         }
 
         /// <summary>

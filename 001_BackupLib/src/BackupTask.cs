@@ -350,8 +350,16 @@ namespace BackupLib {
                         }
 
 
-                        // pause thread 2 seconds
-                        System.Threading.Thread.Sleep(2000);
+                        // pause thread 2 seconds; BackupProject.Pause interrupts it and the run
+                        // holds until the next Pause
+                        try {
+                            System.Threading.Thread.Sleep(2000);
+                        } catch (System.Threading.ThreadInterruptedException) {
+                            try {
+                                System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
+                            } catch (System.Threading.ThreadInterruptedException) {
+                            }
+                        }
                     }
                 }
 

@@ -44,6 +44,7 @@ namespace BackupLib.Remoting
         public void ReloadProject()
         {
             ServiceSettings.BackupProject = XML.Deserialize();
+            ServiceSettings.NextExecution = ServiceSettings.BackupProject.GetNextExecution();
         }
 
         public void Pause()
