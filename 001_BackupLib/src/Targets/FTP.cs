@@ -1,9 +1,11 @@
 namespace BackupLib.Targets {
     using System;
+    using System.IO;
+    using System.Net;
 
     /// <summary>
-    /// FTP target placeholder: the capability flags are only stored and every operation throws
-    /// NotSupportedException.
+    /// FTP target: uploads with the framework's FTP client to the root URL, which carries host,
+    /// port and path; the capability flags are only stored.
     /// </summary>
     internal class FTP : IBackupTarget {
         private string currentTargetRoot;
@@ -98,15 +100,54 @@ namespace BackupLib.Targets {
         }
 
         public void BackupFile(string sourceRelative) {
-            throw new NotSupportedException();
+            BackupFile(sourceRelative, false);
         }
 
+        /// <param name="noChange">Not used: there are no hard links here, so an unchanged file is
+        /// uploaded like any other.</param>
         public void BackupFile(string sourceRelative, bool noChange) {
-            throw new NotSupportedException();
+            MakeFolders(CurrentTargetRoot + sourceRelative, WebRequestMethods.Ftp.MakeDirectory);
+            Send(CurrentTargetRoot + sourceRelative, WebRequestMethods.Ftp.UploadFile, SourceRoot + sourceRelative);
         }
 
         public void CreateDirectory(string path) {
-            throw new NotSupportedException();
+            MakeFolders(path, WebRequestMethods.Ftp.MakeDirectory);
+        }
+
+        /// <summary>
+        /// Makes every folder of the URL, each part that ends with a '/', with the given method; a
+        /// folder that exists already makes the server refuse, which is fine.
+        /// </summary>
+        internal static void MakeFolders(string url, string method) {
+            Uri uri = new Uri(url);
+            string folder = uri.GetLeftPart(UriPartial.Authority);
+            foreach (string segment in uri.Segments) {
+                folder += segment;
+                if (segment.EndsWith("/") && segment != "/") {
+                    try {
+                        Send(folder, method, null);
+                    } catch (WebException ex) {
+                        if (ex.Response == null)
+                            throw;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Sends one request with the given method to the URL, with the file's content if a file
+        /// is given.
+        /// </summary>
+        internal static void Send(string url, string method, string file) {
+            WebRequest request = WebRequest.Create(url);
+            request.Method = method;
+            if (file != null) {
+                byte[] data = File.ReadAllBytes(file);
+                using (Stream stream = request.GetRequestStream()) {
+                    stream.Write(data, 0, data.Length);
+                }
+            }
+            request.GetResponse().Close();
         }
     }
 }

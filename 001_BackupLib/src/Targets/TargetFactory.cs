@@ -13,6 +13,9 @@ namespace BackupLib.Targets
             {
                 case ("ftp"):
                     return new FTP();
+                case ("http"):
+                case ("https"):
+                    return new Webdav();
                 case ("file"):
                     DriveInfo di = new DriveInfo(targetRoot);
 

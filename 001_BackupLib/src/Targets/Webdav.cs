@@ -3,7 +3,8 @@ using System;
 namespace BackupLib.Targets
 {
     /// <summary>
-    /// A target whose copy and directory operations all throw NotImplementedException.
+    /// WebDAV target: makes folders with MKCOL and uploads files with PUT through the framework's
+    /// HTTP client.
     /// </summary>
     class Webdav : IBackupTarget
     {
@@ -30,22 +31,22 @@ namespace BackupLib.Targets
 
         public string LastTargetRoot { get; set; }
 
-        /// <summary>
-        /// Every call throws NotImplementedException.
-        /// </summary>
         public void BackupFile(string sourceRelative)
         {
-            throw new NotImplementedException();
+            BackupFile(sourceRelative, false);
         }
 
+        /// <param name="noChange">Not used: there are no hard links here, so an unchanged file is
+        /// uploaded like any other.</param>
         public void BackupFile(string sourceRelative, bool noChange)
         {
-            throw new NotImplementedException();
+            FTP.MakeFolders(CurrentTargetRoot + sourceRelative, "MKCOL");
+            FTP.Send(CurrentTargetRoot + sourceRelative, "PUT", SourceRoot + sourceRelative);
         }
 
         public void CreateDirectory(string path)
         {
-            throw new NotImplementedException();
+            FTP.MakeFolders(path, "MKCOL");
         }
 
         #endregion
