@@ -52,7 +52,6 @@ namespace BackupGUI
       }
       else
       {
-        // chkCreated has no binding in the XAML shown, so this call returns null there.
         BindingOperations.GetMultiBindingExpression(chkCreated, ToggleButton.IsCheckedProperty).UpdateSource();
       }
 
