@@ -15,6 +15,7 @@ public class ServiceTests
     static readonly Lazy<bool> Client = new Lazy<bool>(() => { IPCHelper.RegisterClient(); return true; });
 
     string log = Temp.Folder(), lockFile;
+    IBackupTask server;
 
     int Start(BackupProject project)
     {
@@ -25,8 +26,17 @@ public class ServiceTests
         start.EnvironmentVariables["MONO_IOMAP"] = "all";
         start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + log;
         Process.Start(start).WaitForExit();
-        Until(() => Log().Contains("Started"), 20);
+        Until(() => File.Exists(lockFile) && File.ReadAllText(lockFile).Trim().Length > 0, 20);
         return int.Parse(File.ReadAllText(lockFile).Trim());
+    }
+
+    void Ready()
+    {
+        Until(() => Log().Contains("Started"), 20);
+        // the worker starts before the service registers its channel
+        Assert.True(Client.Value);
+        server = new ServerMethods();
+        Until(() => { try { return !server.IsProcessing; } catch (Exception) { return false; } }, 20);
     }
 
     static void Terminate(int pid)
@@ -40,7 +50,8 @@ public class ServiceTests
         if (!Directory.Exists(log + "Application")) return new List<string>();
         return Directory.GetFiles(log + "Application", "*.log")
             .OrderBy(f => int.Parse(Path.GetFileNameWithoutExtension(f)))
-            .Select(f => File.ReadAllLines(f).Last().TrimEnd('\0')).ToList();
+            .Select(f => File.ReadAllText(f)).Where(t => t.EndsWith("\0"))
+            .Select(t => t.Substring(t.LastIndexOf('\n') + 1).TrimEnd('\0')).ToList();
     }
 
     static void Until(Func<bool> condition, int seconds)
@@ -97,6 +108,7 @@ public class ServiceTests
         int pid = Start(Project(source, target, DateTime.Now.AddSeconds(6)));
         try
         {
+            Ready();
             Until(() => Log().Any(m => m.StartsWith("Finished Backup")), 30);
             Assert.Equal("a", File.ReadAllText(target + "a.txt"));
             string next = Log().Single(m => m.StartsWith("Finished Backup. Next Execution: ")).Substring(33);
@@ -123,8 +135,7 @@ public class ServiceTests
         int pid = Start(project);
         try
         {
-            Assert.True(Client.Value);
-            IBackupTask server = new ServerMethods();
+            Ready();
             List<BackupFinishedEventArgs> stops = new List<BackupFinishedEventArgs>();
             int starts = 0, files = 0;
             using (BackupEventSink sink = new BackupEventSink(server))
@@ -163,8 +174,7 @@ public class ServiceTests
         int pid = Start(Project(source, target, DateTime.Now.AddHours(-1)));
         try
         {
-            Assert.True(Client.Value);
-            IBackupTask server = new ServerMethods();
+            Ready();
             int files = 0, stops = 0;
             using (BackupEventSink sink = new BackupEventSink(server))
             {
