@@ -44,7 +44,7 @@ typedef struct {
 typedef struct {
     DIR *dir;
     char path[4096];
-    char pattern[1024];
+    char pattern[4096];
 } search;
 
 typedef struct {
