@@ -256,7 +256,7 @@ namespace BackupLib
                     // Each round starts a fresh list, so only files that still fail in the last
                     // round are returned.
                     failed = new List<string>();
-                    Thread.Sleep(TimeBetweenRetry * 1000);
+                    BackupTask.Sleep(TimeBetweenRetry * 1000);
                     foreach (BackupTask task in Tasks)
                     {
                         if (task.Failed.Count > 0)
@@ -337,8 +337,8 @@ namespace BackupLib
 
         public void Pause()
         {
-            // Interrupts the pause after each file in BackupTask.DoBackup: the first Pause holds
-            // the running backup there, the next one lets it go on.
+            // Interrupts the pause after each file or before a retry (BackupTask.Sleep): the first
+            // Pause holds the running backup there, the next one lets it go on.
             if (IsProcessing)
             {
                 BackupThread.Interrupt();

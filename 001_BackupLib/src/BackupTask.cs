@@ -350,16 +350,8 @@ namespace BackupLib {
                         }
 
 
-                        // pause thread 2 seconds; BackupProject.Pause interrupts it and the run
-                        // holds until the next Pause
-                        try {
-                            System.Threading.Thread.Sleep(2000);
-                        } catch (System.Threading.ThreadInterruptedException) {
-                            try {
-                                System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
-                            } catch (System.Threading.ThreadInterruptedException) {
-                            }
-                        }
+                        // pause thread 2 seconds
+                        Sleep(2000);
                     }
                 }
 
@@ -375,6 +367,21 @@ namespace BackupLib {
             return Failed;
         }
         #endregion
+
+        /// <summary>
+        /// Sleeps; BackupProject.Pause interrupts the sleep and the thread then holds until the
+        /// next Pause.
+        /// </summary>
+        internal static void Sleep(int milliseconds) {
+            try {
+                System.Threading.Thread.Sleep(milliseconds);
+            } catch (System.Threading.ThreadInterruptedException) {
+                try {
+                    System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
+                } catch (System.Threading.ThreadInterruptedException) {
+                }
+            }
+        }
 
         public bool IsProcessing { get; set; }
 
