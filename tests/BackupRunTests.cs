@@ -94,7 +94,7 @@ public class BackupRunTests
         Temp.Write(source, "keep.txt", "k");
         Temp.Write(source, "skip.txt", "s");
         Temp.Write(source, "other.dat", "o");
-        Temp.Write(source, ".hidden.txt", "h");
+        APIWrapper.SetFileAttributes(Temp.Write(source, "hidden.txt", "h"), FileAttributes.Hidden);
         APIWrapper.SetFileAttributes(Temp.Write(source, "system.txt", "s"), FileAttributes.System);
         Temp.Write(source, "big.txt", new string('x', 100));
         File.SetLastWriteTime(Temp.Write(source, "old.txt", "o"), new DateTime(2000, 1, 1));
