@@ -216,47 +216,38 @@ intptr_t FindFirstFileW(const uint16_t *w, WIN32_FIND_DATAW *fd)
 {
     char path[4096];
     char *name;
-    int i;
+    int i, code;
     search *s;
     path_from(w, path, sizeof path);
     name = strrchr(path, '/');
     name = name ? name + 1 : path;
-    if (!strpbrk(name, "*?")) {
-        if (!fill(path, name, fd)) {
-            errno = win32_error(errno, path);
-            return -1;
-        }
-        for (i = 0; i < MAX_SEARCHES && searches[i]; i++)
-            ;
-        if (i == MAX_SEARCHES || !(searches[i] = calloc(1, sizeof(search)))) {
-            errno = 8;
-            return -1;
-        }
-        return i + 1;
-    }
     for (i = 0; i < MAX_SEARCHES && searches[i]; i++)
         ;
     if (i == MAX_SEARCHES || !(s = calloc(1, sizeof(search)))) {
         errno = 8;
         return -1;
     }
-    snprintf(s->pattern, sizeof s->pattern, "%s", strcmp(name, "*.*") == 0 ? "*" : name);
-    *name = 0;
-    snprintf(s->path, sizeof s->path, "%s", name == path ? "." : path);
-    if (!(s->dir = opendir(s->path))) {
-        int code = win32_error(errno, s->path);
+    if (!strpbrk(name, "*?")) {
+        code = fill(path, name, fd) ? 0 : win32_error(errno, path);
+    } else {
+        snprintf(s->pattern, sizeof s->pattern, "%s", strcmp(name, "*.*") == 0 ? "*" : name);
+        *name = 0;
+        snprintf(s->path, sizeof s->path, "%s", name == path ? "." : path);
+        if (!(s->dir = opendir(s->path)))
+            code = win32_error(errno, s->path);
+        else if (!next_match(s, fd))
+            code = 2;
+        else
+            code = 0;
+        if (code && s->dir)
+            closedir(s->dir);
+    }
+    if (code) {
         free(s);
         errno = code;
         return -1;
     }
     searches[i] = s;
-    if (!next_match(s, fd)) {
-        closedir(s->dir);
-        free(s);
-        searches[i] = NULL;
-        errno = 2;
-        return -1;
-    }
     return i + 1;
 }
 
