@@ -113,7 +113,7 @@ public class BackupRunTests
     public void ProjectQueries()
     {
         string source = Temp.Folder(), other = Temp.Folder();
-        BackupTask task = new BackupTask { SourceRoot = source };
+        BackupTask task = new BackupTask { SourceRoot = source, MaxSize = 10, MinChanged = new DateTime(2020, 1, 1) };
         task.Excludes.Add("skip");
         BackupProject project = new BackupProject();
         project.AddTask(task);
@@ -122,6 +122,10 @@ public class BackupRunTests
         Assert.False(project.MatchesPath(other + "a.txt"));
         Assert.True(project.MatchesCriteria(Temp.Write(source, "a.txt", "a")));
         Assert.False(project.MatchesCriteria(Temp.Write(source, "skip.txt", "s")));
+        Assert.False(project.MatchesCriteria(Temp.Write(source, "big.txt", new string('x', 100))));
+        string old = Temp.Write(source, "old.txt", "o");
+        File.SetLastWriteTime(old, new DateTime(2000, 1, 1));
+        Assert.False(project.MatchesCriteria(old));
     }
 
     [Fact]

@@ -151,7 +151,12 @@ namespace BackupLib
             }
 
             FindClose(handle);
-            return new FileAttrib(path, fd.dwFileAttributes);
+            FileAttrib attrib = new FileAttrib(path, fd.dwFileAttributes);
+            attrib.CreationTime = FileTime2DateTime(fd.ftCreationTime);
+            attrib.LastWrite = FileTime2DateTime(fd.ftLastWriteTime);
+            attrib.LastRead = FileTime2DateTime(fd.ftLastAccessTime);
+            attrib.Length = HighLow2Long(fd.nFileSizeHigh, fd.nFileSizeLow);
+            return attrib;
         }
 
         public static FileAttrib[] GetFiles(string source, string searchPattern)
