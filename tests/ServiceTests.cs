@@ -188,6 +188,8 @@ public class ServiceTests
                 Thread.Sleep(4000);
                 Assert.Equal(1, files);
                 Assert.Single(Directory.GetFiles(target));
+                Assert.Equal(1, stops);
+                Assert.False(server.IsProcessing);
 
                 server.DoBackup();
                 Until(() => files == 2, 10);
@@ -198,7 +200,7 @@ public class ServiceTests
                 Assert.Equal(2, files);
                 Assert.Equal(copied, Directory.GetFiles(target).Length);
                 server.Pause();
-                Until(() => stops == 1, 20);
+                Until(() => stops == 2, 20);
                 Assert.Equal(4, Directory.GetFiles(target).Length);
             }
         }

@@ -218,6 +218,7 @@ namespace BackupLib
                 // Stop ends only this run; any other abort goes on.
                 if (ex.ExceptionState != this) throw;
                 Thread.ResetAbort();
+                foreach (BackupTask task in Tasks) if (task.IsProcessing) task.RaiseOnStop();
                 return new ObservableCollection<string>();
             }
             finally

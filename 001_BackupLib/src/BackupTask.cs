@@ -245,6 +245,7 @@ namespace BackupLib {
         /// raises OnFile per matched file and returns the list of failed paths.
         /// </summary>
         public ObservableCollection<string> DoBackup() {
+            IsProcessing = true;
             if (OnStart != null)
                 OnStart(this, new BackupEventArgs());
 
@@ -358,13 +359,22 @@ namespace BackupLib {
 
             }
 
+            RaiseOnStop();
+
+
+            return Failed;
+        }
+
+        /// <summary>
+        /// Ends the run for its listeners; BackupProject.Stop's abort ends it here too, with the
+        /// counts so far.
+        /// </summary>
+        internal void RaiseOnStop() {
+            IsProcessing = false;
             // The finished event carries only counts; failed paths are in Failed and the return
             // value.
             if (OnStop != null)
                 OnStop(this, new BackupFinishedEventArgs() { Failed = cntFailed, Ignored = cntIgnored, Successful = cntSuccess });
-
-
-            return Failed;
         }
         #endregion
 
