@@ -16,8 +16,10 @@ namespace BackupLib.Remoting
         {
             IDictionary props = new Hashtable();
             props["portName"] = "ServerChannel";
-            SecurityIdentifier everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-            NTAccount ntAccount = everyone.Translate(typeof(NTAccount)) as NTAccount;
+            // The clients' event handlers need the full type filter, so only administrators (and
+            // the service's own account) may connect.
+            SecurityIdentifier administrators = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+            NTAccount ntAccount = administrators.Translate(typeof(NTAccount)) as NTAccount;
             props["authorizedGroup"] = ntAccount.Value;
             BinaryServerFormatterSinkProvider bsfsp = new BinaryServerFormatterSinkProvider();
             bsfsp.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
@@ -33,12 +35,14 @@ namespace BackupLib.Remoting
         public static void RegisterClient()
         {
             BinaryServerFormatterSinkProvider bsfsp = new BinaryServerFormatterSinkProvider();
-            bsfsp.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
+            // The service calls back only with serializable event arguments.
+            bsfsp.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
             BinaryClientFormatterSinkProvider bcfsp = new BinaryClientFormatterSinkProvider();
             Hashtable ht = new Hashtable();
             ht["portName"] = Guid.NewGuid().ToString();
-            SecurityIdentifier everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-            NTAccount ntAccount = everyone.Translate(typeof(NTAccount)) as NTAccount;
+            // Only the service, which runs as LocalSystem, calls back (besides this user).
+            SecurityIdentifier system = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
+            NTAccount ntAccount = system.Translate(typeof(NTAccount)) as NTAccount;
             ht["authorizedGroup"] = ntAccount.Value;
             IpcChannel ch = new IpcChannel(ht, bcfsp, bsfsp);
             RegisterChannel(ch);
