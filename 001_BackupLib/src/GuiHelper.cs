@@ -96,10 +96,12 @@ namespace BackupLib {
 
         /// <summary>
         /// Takes the text up to the first volume separator, so "C:\x" gives "C:\"; a path without
-        /// one makes IndexOf return -1 and Substring throw.
+        /// one, such as a share "\\server\share\x", has the framework's root.
         /// </summary>
         public static String GetPathRoot(String path) {
             int i = path.IndexOf(Path.VolumeSeparatorChar);
+            if (i < 0)
+                return Path.GetPathRoot(path);
             return path.Substring(0, i) + Path.VolumeSeparatorChar + Path.DirectorySeparatorChar;
         }
 
