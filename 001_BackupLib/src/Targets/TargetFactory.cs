@@ -17,6 +17,12 @@ namespace BackupLib.Targets
                 case ("https"):
                     return new Webdav();
                 case ("file"):
+                    // A share has no drive whose format DriveInfo could read: a plain folder.
+                    if (target.IsUnc)
+                    {
+                        return new Filesystem();
+                    }
+
                     DriveInfo di = new DriveInfo(targetRoot);
 
                     if(di.DriveFormat.Equals("NTFS", StringComparison.InvariantCultureIgnoreCase))
