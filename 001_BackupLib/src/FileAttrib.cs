@@ -37,8 +37,8 @@ namespace BackupLib
                 else
                 {
                     this._fileAttributes = this._fileAttributes & ~FileAttributes.Archive;
-                    APIWrapper.SetFileAttributes(this.Name, this._fileAttributes);
                 }
+                APIWrapper.SetFileAttributes(this.Name, this._fileAttributes);
             }
         }
 
