@@ -23,8 +23,14 @@ namespace BackupLib
             // configPath must end with a separator, since the file name is appended directly.
             XmlTextWriter textWriter = new XmlTextWriter(configPath + "backup.xml", Encoding.UTF8);
             textWriter.Formatting = Formatting.Indented;
-            serializer.Serialize(textWriter, obj);
-            textWriter.Close();
+            try
+            {
+                serializer.Serialize(textWriter, obj);
+            }
+            finally
+            {
+                textWriter.Close();
+            }
         }
 
         public static BackupProject Deserialize()

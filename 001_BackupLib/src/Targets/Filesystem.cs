@@ -74,9 +74,10 @@ namespace BackupLib.Targets
                 {
                     string targetADS = CurrentTargetRoot + sourceRelative + ".ADS." + kvp.Key;
 
-                    System.IO.FileStream adsStream = new System.IO.FileStream(targetADS, System.IO.FileMode.Create);
-                    adsStream.Write(kvp.Value, 0, kvp.Value.Length);
-                    adsStream.Close();
+                    using (System.IO.FileStream adsStream = new System.IO.FileStream(targetADS, System.IO.FileMode.Create))
+                    {
+                        adsStream.Write(kvp.Value, 0, kvp.Value.Length);
+                    }
                 }
             }
         }
