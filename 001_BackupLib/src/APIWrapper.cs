@@ -145,7 +145,7 @@ namespace BackupLib
             WIN32_FIND_DATAW fd;
             path = path.TrimEnd(Path.DirectorySeparatorChar);
             IntPtr handle = FindFirstFileW(FormatPathUnicode(path), out fd);
-            if (handle.ToInt32() == -1)
+            if (handle.ToInt64() == -1)
             {
                 return null;
             }
@@ -174,7 +174,7 @@ namespace BackupLib
 
             string search = source + searchPattern;
             IntPtr handle = FindFirstFileW(search, out fd);
-            if (handle.ToInt32() == -1)
+            if (handle.ToInt64() == -1)
             {
                 Win32Exception ex = new Win32Exception();
                 if (ex.NativeErrorCode != 2)
