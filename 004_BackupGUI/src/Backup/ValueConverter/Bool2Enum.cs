@@ -28,8 +28,8 @@ namespace Backup.ValueConverter
     }
 
     /// <summary>
-    /// Returns the member named by the parameter whatever value is, so unchecking still writes that
-    /// member.
+    /// Returns the member named by the parameter when checked; unchecking writes nothing, so the
+    /// button that loses its check leaves the newly chosen member in place.
     /// </summary>
     public object ConvertBack(object value, Type targetType, object parameter,
         System.Globalization.CultureInfo culture)
@@ -37,6 +37,9 @@ namespace Backup.ValueConverter
       string parameterString = parameter as string;
       if (parameterString == null)
         return System.Windows.DependencyProperty.UnsetValue;
+
+      if (false.Equals(value))
+        return Binding.DoNothing;
 
       return Enum.Parse(targetType, parameterString);
     }
