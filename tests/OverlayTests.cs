@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Win32;
@@ -37,6 +38,27 @@ public class OverlayTests
             Assert.Equal(expected, written);
             Assert.Equal(0, index);
             Assert.Equal(1u, flags);
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(buffer);
+        }
+    }
+
+    [Fact]
+    public void ALockedLogLeavesTheOverlayWorking()
+    {
+        IntPtr buffer = Marshal.AllocHGlobal(64);
+        try
+        {
+            using (File.Open(@"C:\ov.log", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+            {
+                IShellIconOverlayIdentifier overlay = new MyIconOverlay();
+                int index;
+                uint flags;
+                Assert.Equal(0, overlay.GetOverlayInfo(buffer, 64, out index, out flags));
+            }
+            Assert.Equal("c:\\overlay.ico", Marshal.PtrToStringUni(buffer));
         }
         finally
         {

@@ -56,12 +56,18 @@ namespace ShellExtension
             // Tells the shell that only the icon file path is valid; the index is ignored.
             const int ISIOI_ICONFILE = 0x0000001;
 
-            // Appends on every call and throws if the log cannot be opened, which leaves the
-            // buffer unwritten.
-            StreamWriter inner = File.AppendText(@"C:\ov.log");
-            inner.WriteLine("getinfo");
-            inner.Flush();
-            inner.Close();
+            // Appends on every call; a log that cannot be written, locked by another call or not
+            // writable, is passed over so the buffer is still written.
+            try
+            {
+                StreamWriter inner = File.AppendText(@"C:\ov.log");
+                inner.WriteLine("getinfo");
+                inner.Flush();
+                inner.Close();
+            }
+            catch (Exception)
+            {
+            }
 
             // This method must copy the path to the icon to iconFile and set iconIndex to '0'
             Debug.WriteLine(String.Format(" GetOverlayInfo::{0}", iconFileBuffer));
@@ -103,11 +109,18 @@ namespace ShellExtension
 
         public MyIconOverlay()
         {
-            // Logs each instantiation; a failed log write makes construction throw.
-            StreamWriter inner = File.AppendText(@"C:\ov.log");
-            inner.WriteLine("ctor");
-            inner.Flush();
-            inner.Close();
+            // Logs each instantiation; a failed log write is passed over, so the shell still gets
+            // its handler.
+            try
+            {
+                StreamWriter inner = File.AppendText(@"C:\ov.log");
+                inner.WriteLine("ctor");
+                inner.Flush();
+                inner.Close();
+            }
+            catch (Exception)
+            {
+            }
 
             
         }
