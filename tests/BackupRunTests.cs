@@ -47,6 +47,8 @@ public class BackupRunTests
         project.OnStart += (s, e) => starts++;
         project.OnFile += (s, e) => files++;
         project.OnStop += (s, e) => stops.Add(e);
+        // Pause only acts on a running backup: before the first run and between runs it does nothing.
+        project.Pause();
 
         Assert.Equal(new[] { source + "b.txt" }, project.DoBackup());
         Assert.Equal(2, stops[0].Successful);
@@ -54,6 +56,7 @@ public class BackupRunTests
         Assert.False(APIWrapper.GetFile(source + "a.txt").Archive);
         Assert.True(APIWrapper.GetFile(source + "b.txt").Archive);
 
+        project.Pause();
         Directory.Delete(target + "b.txt");
         File.WriteAllText(source + "c.txt", "c2");
         File.WriteAllText(target + "a.txt", "kept");
