@@ -232,7 +232,7 @@ namespace BackupLib
             List<string> failed = new List<string>();
             // One timestamp is shared by every task and every retry so that all output of this run
             // uses the same execution start.
-            DateTime show = DateTime.Now;
+            DateTime executionStart = DateTime.Now;
             foreach (BackupTask task in Tasks)
             {
                 // Handlers are removed before being added again so each call forwards each event
@@ -243,7 +243,7 @@ namespace BackupLib
                 task.OnFile += new EventHandler<BackupFileEventArgs>(task_OnFile);
                 task.OnStart += new EventHandler<BackupEventArgs>(task_OnStart);
                 task.OnStop += new EventHandler<BackupFinishedEventArgs>(task_OnStop);
-                task.ExecutionStart = show;
+                task.ExecutionStart = executionStart;
                 // A task's failures from this first pass stay in task.Failed, which the retry loop
                 // below reads.
                 failed.AddRange(task.DoBackup());
@@ -276,7 +276,7 @@ namespace BackupLib
                             retask.CopyACL = task.CopyACL;
                             retask.CopyADS = task.CopyADS;
                             foreach (string file in task.Failed) retask.Includes.Add(PathUtil.RelativePathTo(task.SourceRoot, file));
-                            retask.ExecutionStart = show;
+                            retask.ExecutionStart = executionStart;
                             // Replacing task.Failed narrows the next round to files that failed
                             // again; tasks whose list is empty are skipped.
                             task.Failed = retask.DoBackup();

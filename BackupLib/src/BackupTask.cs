@@ -432,15 +432,15 @@ namespace BackupLib {
             }
 
             if (Includes.Count > 0) {
-                bool d = false;
+                bool included = false;
                 foreach (string include in Includes) {
                     if (file.Contains(include)) {
-                        d = true;
+                        included = true;
                         break;
                     }
                 }
 
-                if (!d) {
+                if (!included) {
                     return false;
                 }
             }

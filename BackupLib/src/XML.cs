@@ -45,19 +45,19 @@ namespace BackupLib
             XmlTextReader textReader = new XmlTextReader(configPath + "backup.xml");
             // With no resolver, external entities and DTD references in the file are not fetched.
             textReader.XmlResolver = null;
-            BackupProject tmp;
+            BackupProject project;
             try
             {
-                tmp = serializer.Deserialize(textReader) as BackupProject;
+                project = serializer.Deserialize(textReader) as BackupProject;
             }
             catch (Exception)
             {
                 // Any read or parse failure yields an empty default project instead of an
                 // exception.
-                tmp = new BackupProject();
+                project = new BackupProject();
             }
             textReader.Close();
-            return tmp;
+            return project;
         }
     }
 }

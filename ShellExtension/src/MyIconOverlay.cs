@@ -60,10 +60,10 @@ namespace ShellExtension
             // writable, is passed over so the buffer is still written.
             try
             {
-                StreamWriter inner = File.AppendText(@"C:\ov.log");
-                inner.WriteLine("getinfo");
-                inner.Flush();
-                inner.Close();
+                StreamWriter log = File.AppendText(@"C:\ov.log");
+                log.WriteLine("getinfo");
+                log.Flush();
+                log.Close();
             }
             catch (Exception)
             {
@@ -113,10 +113,10 @@ namespace ShellExtension
             // its handler.
             try
             {
-                StreamWriter inner = File.AppendText(@"C:\ov.log");
-                inner.WriteLine("ctor");
-                inner.Flush();
-                inner.Close();
+                StreamWriter log = File.AppendText(@"C:\ov.log");
+                log.WriteLine("ctor");
+                log.Flush();
+                log.Close();
             }
             catch (Exception)
             {
