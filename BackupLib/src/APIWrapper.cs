@@ -62,8 +62,7 @@ namespace BackupLib
 
             if (!CreateHardLink(destPath, sourcePath, IntPtr.Zero))
             {
-                Win32Exception ex = new Win32Exception();
-                throw ex;
+                throw new Win32Exception();
             }
         }
 
@@ -74,8 +73,7 @@ namespace BackupLib
 
             if (!CopyFile(sourcePath, destPath, !replace))
             {
-                Win32Exception ex = new Win32Exception();
-                throw ex;
+                throw new Win32Exception();
             }
         }
 
@@ -107,8 +105,7 @@ namespace BackupLib
         {
             if (!SetFileAttributes(FormatPathUnicode(path), (UInt32)attributes))
             {
-                Win32Exception ex = new Win32Exception();
-                throw ex;
+                throw new Win32Exception();
             }
         }
 
@@ -224,9 +221,9 @@ namespace BackupLib
         {
             if (low < 0)
             {
-                return ((long)(high) << 32) - low;
+                return (high << 32) - low;
             }
-            return ((long)(high) << 32) + low;
+            return (high << 32) + low;
         }
 
         public static void CopyACL(string source, string destination)

@@ -323,7 +323,7 @@ namespace BackupLib
             // Shifts today by the signed day difference, so a scheduled Monday seen on a Wednesday
             // gives -2 days, a date earlier in the same week, which is then moved into the
             // following week.
-            result = DateTime.Now.AddDays((double)ScheduleDay - (double)DateTime.Now.DayOfWeek);
+            result = DateTime.Now.AddDays(ScheduleDay - DateTime.Now.DayOfWeek);
             // Replaces the time of day with ScheduleTime, e.g. now 14:30 and ScheduleTime 02:00
             // adds -12:30, giving 02:00 on the day chosen above.
             result = result.Add(ScheduleTime - result.TimeOfDay);

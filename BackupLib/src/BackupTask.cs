@@ -345,7 +345,7 @@ namespace BackupLib {
                             // Approximate: completed directories over completed plus still queued,
                             // e.g. 3 done and 1 queued gives 0.75; it can drop when new
                             // subdirectories are pushed.
-                            bfeventargs.Progress = (double)cntDirs / ((double)(cntDirs + dirs.Count));
+                            bfeventargs.Progress = (double)cntDirs / (cntDirs + dirs.Count);
 
                             OnFile(this, bfeventargs);
                         }
